@@ -336,7 +336,7 @@ namespace DBEnginSys
 					for(int i=0;i<fileTemp.Count;i++)
 					{
 						fArray=fileTemp[i].ToString();
-						fName=fArray.Substring(fArray.LastIndexOf("\\")+1);
+						fName=Path.GetFileName(fArray);
 						
 						if(CheckConfigName(fName))
 							FileList.Add(fName);

@@ -142,7 +142,7 @@ namespace DBEnginSys
 		{
 			//获取CommonProgramFiles目录			
 			this.configFilePath=System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles)
-							+ @"\UfidaSpus\csc\SpusConfig.xml";
+							+ @"\UFIDASPUS\csc\SpusConfig.xml";
 
 			//从XML文件读取连接数据库参数
 			GetDBConnStr();

@@ -10,11 +10,13 @@ namespace DBEnginSys.Tests
 	/// </summary>
 	public class DBConfigTests
 	{
+		private static Server server = new Server();
+
 		private static DBConfig Load(string questionID, string databases, out string dir)
 		{
 			string setupPath;
 			dir = Settings.NewSetupPath(out setupPath);
-			Settings.Write("127.0.0.1,1", databases, setupPath, "12.50");
+			Settings.Write(server.Address, databases, setupPath, "12.50");
 			return new DBConfig(questionID);
 		}
 

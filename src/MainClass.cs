@@ -73,7 +73,7 @@ namespace DBEnginSys
 				RegistryKey hklm1 = hklm.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\SPINFO");
 				foreach(string subkey in hklm1.GetSubKeyNames())
 				{
-					if (subkey.EndsWith("-RP") && subkey.StartsWith("CP"))
+					if (subkey.ToUpper().EndsWith("-RP") && subkey.ToUpper().StartsWith("CP"))
 					{
 						if (subkey.ToLower().CompareTo("CP-U872-2389-090814-RP".ToLower()) >= 0)//指定版本以上
 						{

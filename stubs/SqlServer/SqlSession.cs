@@ -402,11 +402,10 @@ namespace SqlServer
 			s = Regex.Replace(s, @"\bidentity\s*\(\s*\d+\s*,\s*\d+\s*\)", "", I);
 			s = Regex.Replace(s, "\\bN(?=\u0001)", "");
 			// 字符串的 + 为 SQLite 的 ||
-			s = Regex.Replace(s, "(\u0001(\\d+)\u0001)\\s*\\+|\\+(\\s*\u0001(\\d+)\u0001)", delegate (Match m)
+			s = Regex.Replace(s, "(?<=\u0001(\\d+)\u0001\\s*)\\+|\\+(?=\\s*\u0001(\\d+)\u0001)", delegate (Match m)
 			{
-				string k = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[4].Value;
-				if (!((string)lits[int.Parse(k)]).StartsWith("'")) return m.Value;
-				return m.Groups[1].Success ? m.Groups[1].Value + " ||" : "||" + m.Groups[3].Value;
+				string k = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+				return ((string)lits[int.Parse(k)]).StartsWith("'") ? "||" : m.Value;
 			});
 			Match t = Regex.Match(s, @"\btop\s*\(?\s*(\d+)\s*\)?\s", I);
 			if (t.Success) s = s.Remove(t.Index, t.Length).Insert(t.Index, " ") + " LIMIT " + t.Groups[1].Value;

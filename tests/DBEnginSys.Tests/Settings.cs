@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Xml;
 using DBEnginSys;
@@ -21,8 +22,14 @@ namespace DBEnginSys.Tests
 		/// </summary>
 		public static string AppBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
 
+		/// <summary>
+		/// 注册表放在临时的 MONO_REGISTRY_PATH 中，由安装程序的替身 register.sh 写入（版本 12.50）
+		/// </summary>
 		static Settings()
 		{
+			string reg = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid().ToString("N"));
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", reg);
+			Process.Start(new ProcessStartInfo("bash", "\"" + AppBase.TrimEnd('/') + "/register.sh\" \"" + reg + "/u8\" 12.50") { UseShellExecute = false }).WaitForExit();
 			if (!AppBase.EndsWith("/"))
 				foreach (string f in new string[] { "SpusConfig.xml", "SpusCscInfo.xml" })
 					File.Copy(AppBase + "/" + f, AppBase + f, true);

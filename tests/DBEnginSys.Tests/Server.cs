@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using DBEnginSys;
 using SqlServer;
 
 namespace DBEnginSys.Tests
@@ -39,11 +40,12 @@ namespace DBEnginSys.Tests
 	}
 
 	/// <summary>
-	/// 消息框是模态的：计时器关闭打开的消息框并记下其文字
+	/// 消息框是模态的：计时器关闭打开的消息框并记下其文字；CloseSettings 时也取消升级设置对话框
 	/// </summary>
 	public class Boxes : IDisposable
 	{
 		public ArrayList Texts = new ArrayList();
+		public bool CloseSettings = false;
 		private Timer timer = new Timer();
 
 		public Boxes()
@@ -52,7 +54,12 @@ namespace DBEnginSys.Tests
 			timer.Tick += delegate
 			{
 				foreach (Form f in new ArrayList(Application.OpenForms))
-					if (f.GetType().Name == "MessageBoxForm")
+					if (CloseSettings && f is ConfigForm)
+					{
+						Texts.Add("ConfigForm");
+						f.Close();
+					}
+					else if (f.GetType().Name == "MessageBoxForm")
 					{
 						Texts.Add(f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
 						f.Close();

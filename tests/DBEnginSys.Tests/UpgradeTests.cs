@@ -96,6 +96,57 @@ namespace DBEnginSys.Tests
 			Assert.Contains("升级Nope.Upgrade错误", Erp.Log());
 		}
 
+		/// <summary>
+		/// 程序的入口，像新进程一样从初始的静态状态开始
+		/// </summary>
+		private static object Main(params string[] args)
+		{
+			Type t = typeof(MainClass);
+			t.GetField("_bHide", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+			t.GetField("_questionID", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "");
+			t.GetField("_bShowConfig", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+			t.GetField("_bCancel", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+			return typeof(MainClass).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+		}
+
+		[Fact]
+		public void ArgumentsChooseTheQuestionAndTheWindow()
+		{
+			Erp erp = new Erp("UFDATA_001_2020");
+			File.Delete(Settings.AppBase + "DBLog.txt");
+			using (Boxes boxes = new Boxes())
+			{
+				boxes.CloseSettings = true;
+				Assert.Equal(0, Main("-n:AA-BB-1-090101-q1", "-all", "-x:y"));
+				Assert.Equal(0, Main("-all", "-n:AA-BB-2-090101-Q2"));
+				Assert.Empty(boxes.Texts);
+				Assert.Equal(0, Main("-o"));
+				Assert.Equal(new object[] { "ConfigForm" }, boxes.Texts.ToArray());
+			}
+			Assert.Contains("当前问题号为:all 配置文件数量为:0", Erp.Log());
+			Assert.Contains("当前问题号为:2-090101-q2 配置文件数量为:0", Erp.Log());
+			Assert.Contains("当前问题号为:all 用户取消升级", Erp.Log());
+		}
+
+		[Fact]
+		public void IncompleteSettingsOrFailedConnectionBringUpTheDialog()
+		{
+			Erp erp = new Erp("");
+			using (Boxes boxes = new Boxes())
+			{
+				boxes.CloseSettings = true;
+				Assert.Equal(0, Main("-n:AA-BB-1-090101-q1", "x"));
+				Assert.Equal(new object[] { "ConfigForm" }, boxes.Texts.ToArray());
+
+				Settings.Write(erp.Server.Address, "UFDATA_001_2020", erp.SetupPath, "12.50");
+				File.WriteAllText(Settings.Folder + "SpusConfig.xml", File.ReadAllText(Settings.Folder + "SpusConfig.xml").Replace("\"pw\"", "\"bad\""));
+				Assert.Equal(0, Main("-n:AA-BB-1-090101-q1", "x"));
+				Assert.Contains("需要重新配置升级信息", (string)boxes.Texts[1]);
+				Assert.Equal("ConfigForm", boxes.Texts[2]);
+			}
+			Assert.Contains("用户取消升级", Erp.Log());
+		}
+
 		private static int Program(params string[] args)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Settings.AppBase.TrimEnd('/') + "/DBEnginSys.exe\" " + string.Join(" ", args));
@@ -123,13 +174,12 @@ namespace DBEnginSys.Tests
 
 			// 补丁级别：有标记而没有足够新的 CP…-RP 子键时，两个错误框，退出码 25001
 			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Selsaro\WF\V8.700\SPINFO\CP-U872-2389-090811-RP").Close();
-			MethodInfo main = typeof(MainClass).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 			using (Boxes boxes = new Boxes())
 			{
-				Assert.Equal(25001, main.Invoke(null, new object[] { new string[] { "-n:AA-BB-1-090101-q1", "x" } }));
+				Assert.Equal(25001, Main("-n:AA-BB-1-090101-q1", "x"));
 				Assert.Equal(2, boxes.Texts.Count);
 				Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Selsaro\WF\V8.700\SPINFO\CP-U872-2389-090814-RP").Close();
-				Assert.Equal(0, main.Invoke(null, new object[] { new string[] { "-n:AA-BB-1-090101-q1", "x" } }));
+				Assert.Equal(0, Main("-n:AA-BB-1-090101-q1", "x"));
 				Assert.Equal(2, boxes.Texts.Count);
 			}
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Selsaro\WF\V8.700\SPINFO");

@@ -502,66 +502,39 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// 读一个 RPC 参数的 TYPE_INFO 和值
+		/// 读一个 RPC 参数的 TYPE_INFO 和值：程序的参数和语句都是 nvarchar（长语句为 ntext）
 		/// </summary>
 		private static object ReadParam(byte[] msg, ref int p)
 		{
 			byte type = msg[p++];
 			int len;
-			switch (type)
+			MemoryStream ms = new MemoryStream();
+			if (type == 0xE7 && BitConverter.ToUInt16(msg, p) == 0xFFFF)
 			{
-				case 0x26: case 0x68: case 0x6D: // INTN、BITN、FLTN
-					p++;
-					len = msg[p++];
-					p += len;
-					if (len == 0) return null;
-					if (type == 0x6D) return len == 4 ? (object)(double)BitConverter.ToSingle(msg, p - len) : BitConverter.ToDouble(msg, p - len);
-					return len == 8 ? BitConverter.ToInt64(msg, p - len) : len == 4 ? BitConverter.ToInt32(msg, p - len) : len == 2 ? BitConverter.ToInt16(msg, p - len) : (long)msg[p - 1];
-				case 0xE7: case 0xA7: case 0xEF: case 0xAF: case 0xA5: // nvarchar、varchar、nchar、char、varbinary
-					int max = BitConverter.ToUInt16(msg, p);
-					p += 2;
-					if (type != 0xA5) p += 5;
-					MemoryStream ms = new MemoryStream();
-					if (max == 0xFFFF)
-					{
-						// PLP：总长度后跟若干块，长度为 0 的块结束
-						ulong total = BitConverter.ToUInt64(msg, p);
-						p += 8;
-						if (total == ulong.MaxValue) return null;
-						while ((len = BitConverter.ToInt32(msg, p)) != 0)
-						{
-							ms.Write(msg, p + 4, len);
-							p += 4 + len;
-						}
-						p += 4;
-					}
-					else
-					{
-						len = BitConverter.ToUInt16(msg, p);
-						p += 2;
-						if (len == 0xFFFF) return null;
-						ms.Write(msg, p, len);
-						p += len;
-					}
-					return Text(type, ms.ToArray());
-				case 0x63: case 0x23: // ntext、text
-					p += 4 + 5;
-					len = BitConverter.ToInt32(msg, p);
-					p += 4;
-					if (len < 0) return null;
-					p += len;
-					byte[] b = new byte[len];
-					Array.Copy(msg, p - len, b, 0, len);
-					return Text(type, b);
-				default:
-					throw new IOException("不支持的参数类型 0x" + type.ToString("X2"));
+				// nvarchar(max)：PLP，总长度后跟若干块，长度为 0 的块结束
+				p += 2 + 5;
+				ulong total = BitConverter.ToUInt64(msg, p);
+				p += 8;
+				if (total == ulong.MaxValue) return null;
+				while ((len = BitConverter.ToInt32(msg, p)) != 0)
+				{
+					ms.Write(msg, p + 4, len);
+					p += 4 + len;
+				}
+				p += 4;
 			}
-		}
-
-		private static object Text(byte type, byte[] b)
-		{
-			if (type == 0xA5) return b;
-			return (type == 0xE7 || type == 0xEF || type == 0x63) ? Encoding.Unicode.GetString(b) : Encoding.Default.GetString(b);
+			else if (type == 0xE7 || type == 0x63)
+			{
+				p += (type == 0xE7 ? 2 : 4) + 5;
+				len = type == 0xE7 ? BitConverter.ToUInt16(msg, p) : BitConverter.ToInt32(msg, p);
+				p += type == 0xE7 ? 2 : 4;
+				if (len == 0xFFFF || len < 0) return null;
+				ms.Write(msg, p, len);
+				p += len;
+			}
+			else
+				throw new IOException("不支持的参数类型 0x" + type.ToString("X2"));
+			return Encoding.Unicode.GetString(ms.ToArray());
 		}
 
 		/// <summary>

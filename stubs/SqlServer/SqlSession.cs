@@ -122,13 +122,23 @@ namespace SqlServer
 
 		private object Exec(string sql, Hashtable parameters)
 		{
-			using (SqliteCommand cmd = new SqliteCommand(sql, conn))
+			using (SqliteCommand cmd = Command(sql, parameters))
 			{
-				if (parameters != null)
-					foreach (DictionaryEntry p in parameters)
-						cmd.Parameters.Add(new SqliteParameter((string)p.Key, p.Value));
 				return cmd.ExecuteScalar();
 			}
+		}
+
+		/// <summary>
+		/// SQLite 命令，绑定语句中出现的参数
+		/// </summary>
+		private SqliteCommand Command(string sql, Hashtable parameters)
+		{
+			SqliteCommand cmd = new SqliteCommand(sql, conn);
+			if (parameters != null)
+				foreach (DictionaryEntry p in parameters)
+					if (Regex.IsMatch(sql, Regex.Escape((string)p.Key) + @"\b", I))
+						cmd.Parameters.Add(new SqliteParameter((string)p.Key, p.Value));
+			return cmd;
 		}
 		#endregion
 
@@ -228,12 +238,8 @@ namespace SqlServer
 		private void Run(string sql, Hashtable parameters, ResultHandler handler)
 		{
 			SqlResult res = new SqlResult();
-			using (SqliteCommand cmd = new SqliteCommand(sql, conn))
+			using (SqliteCommand cmd = Command(sql, parameters))
 			{
-				if (parameters != null)
-					foreach (DictionaryEntry p in parameters)
-						if (Regex.IsMatch(sql, Regex.Escape((string)p.Key) + @"\b", I))
-							cmd.Parameters.Add(new SqliteParameter((string)p.Key, p.Value));
 				using (SqliteDataReader r = cmd.ExecuteReader())
 				{
 					int n = r.FieldCount;

@@ -232,6 +232,7 @@ namespace DBEnginSys
 				catch(Exception ex)
 				{
 					Trace.WriteLine("读取SpusConfig.xml文件出现错误！异常信息：" + ex.Message);
+					throw;
 				}
 				return true;
 			}
@@ -263,7 +264,12 @@ namespace DBEnginSys
 				if (selectDB.Count != 0 )
 					ShowDBList();
 			}
-			catch{}
+			catch(Exception ex)
+			{
+				//已有的升级设置读不出时提示，保存将覆盖它
+				if (File.Exists(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles) + "\\UFIDASPUS\\csc\\SpusConfig.xml"))
+					MessageBox.Show("读取原有的升级设置出错，保存将覆盖原有设置！" + ex.Message,"升级设置",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
+			}
 		}
 
 
@@ -668,6 +674,7 @@ namespace DBEnginSys
 					if (sql == null) 
 						throw new Exception("注册表中找不到版本" + _u8Version + "安装路径");
 					_u8Path = sql.GetValue(key).ToString();
+					sql.Close();
 					if (_u8Path.Trim() == "") throw new Exception("注册表中" + _u8Version + "安装路径为空");
 					//找到对应的安装路径的，所以退出循环
 					break;
@@ -681,6 +688,7 @@ namespace DBEnginSys
 				if (sql == null) 
 					throw new Exception("注册表中找不到安装路径");
 				_u8Path = sql.GetValue("").ToString();
+				sql.Close();
 				if (_u8Path.Trim() == "") throw new Exception("注册表中安装路径为空");
 				sql = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Version");
 				if (sql == null) _u8Version = "8.700";
@@ -693,10 +701,11 @@ namespace DBEnginSys
 			Microsoft.Win32.RegistryKey regkey = Microsoft.Win32.Registry.LocalMachine;
 			try
 			{
-				if (regkey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + key) == null) 
+				Microsoft.Win32.RegistryKey uninstallKey = regkey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + key);
+				if (uninstallKey == null) 
 					return false;
-				else 
-					return true;
+				uninstallKey.Close();
+				return true;
 			}
 			catch(Exception ex)
 			{

@@ -153,12 +153,12 @@ namespace DBEnginSys
 			//打开连接
 			conn.Open();
 			string db_name = GetDBName(conStr);
-			// Languages and plugins are read once per database, before any script changes them.
-			System.Collections.ArrayList dbLanguages = GetDBLanguages(conn, db_name);
-			System.Collections.ArrayList dbPlugins = GetDBPlugins(conn, db_name);
 			SqlTransaction trans = null;
 			try
 			{
+				// Languages and plugins are read once per database, before any script changes them.
+				System.Collections.ArrayList dbLanguages = GetDBLanguages(conn, db_name);
+				System.Collections.ArrayList dbPlugins = GetDBPlugins(conn, db_name);
 				string err = "";
 				// Only UFData_ databases are version-checked. On failure the whole database is
 				// skipped, because the exception stops the loop over databases as well.
@@ -619,7 +619,7 @@ namespace DBEnginSys
 			Microsoft.Win32.RegistryKey subKey = regkey.OpenSubKey(@"SOFTWARE\Ufsoft\WF\V8.700\Version");
 			// If the registry key is missing, or either version is empty, the check passes.
 			if (subKey == null) return true;
-			strU8Ver = subKey.GetValue("").ToString();
+			strU8Ver = Convert.ToString(subKey.GetValue(""));
 			strDBVer = GetDBVersion(conn);
 			if (strU8Ver == "" || strDBVer == "") return true;
 			if (strU8Ver.Trim().ToLower() == strDBVer.Trim().ToLower())

@@ -50,6 +50,7 @@ namespace DBEnginSys
                 {
                     return false;
                 }
+                hklm2.Close();
                 return true;
             }
             catch
@@ -69,6 +70,7 @@ namespace DBEnginSys
 				RegistryKey hklm0 = hklm.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\SPINFO\CP-U872-2389-090811-RP");
 				if (hklm0 == null) // 没有安装
 					return true;
+				hklm0.Close();
 				bool bPatch = false;
 				RegistryKey hklm1 = hklm.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\SPINFO");
 				foreach(string subkey in hklm1.GetSubKeyNames())
@@ -82,6 +84,7 @@ namespace DBEnginSys
 						}
                    }
                }
+				hklm1.Close();
 				if (!bPatch)
 				{
 

@@ -276,6 +276,9 @@ namespace DBEnginSys
 
 			if (theKey == null && theKeyISD == null && theKeyISD6432 == null)
 				return false;
+			if (theKey != null) theKey.Close();
+			if (theKeyISD != null) theKeyISD.Close();
+			if (theKeyISD6432 != null) theKeyISD6432.Close();
 
 
 			string commFilesPath=System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles);
@@ -297,14 +300,14 @@ namespace DBEnginSys
 
 		public static void CreateConfigFiles()
 		{
-			// 修改公共文件目录的安全权限
-			SetFolderACL(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles));
+			// 修改补丁系统配置目录的安全权限
+			SetFolderACL(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles) + @"\UFIDASPUS\csc\");
 
 
 			string commFilesPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles);
 			string configFile=commFilesPath + @"\UFIDASPUS\csc\SpusConfig.xml";
 			string cscFile=commFilesPath + @"\UFIDASPUS\csc\SpusCscInfo.xml";
-			SetFolderACL(commFilesPath);
+			SetFolderACL(commFilesPath + @"\UFIDASPUS\csc\");
 
 			try
 			{
@@ -352,6 +355,7 @@ namespace DBEnginSys
 			catch(Exception exp)
 			{
 				Trace.WriteLine(exp.Message.ToString());
+				throw;
 			}
 		}
 
@@ -369,10 +373,10 @@ namespace DBEnginSys
 				{
 					directory.Attributes = FileAttributes.Normal;
 				}
-				//为所有用户设置完全控制权限
+				//为所有用户设置修改权限
 				System.Security.AccessControl.DirectorySecurity ds = directory.GetAccessControl();
 				ds.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Everyone",
-					System.Security.AccessControl.FileSystemRights.FullControl,
+					System.Security.AccessControl.FileSystemRights.Modify,
 					System.Security.AccessControl.AccessControlType.Allow));
 				directory.SetAccessControl(ds);
 			}
@@ -391,10 +395,10 @@ namespace DBEnginSys
 			try
 			{
 				System.IO.FileInfo file = new FileInfo(sFile);
-				//为所有用户设置完全控制权限
+				//为所有用户设置修改权限
 				System.Security.AccessControl.FileSecurity fs = file.GetAccessControl();
 				fs.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule("Everyone",
-					System.Security.AccessControl.FileSystemRights.FullControl,
+					System.Security.AccessControl.FileSystemRights.Modify,
 					System.Security.AccessControl.AccessControlType.Allow));
 				file.SetAccessControl(fs);
 			}

@@ -33,6 +33,8 @@ namespace DBEnginSys.Tests
 			if (!AppBase.EndsWith("/"))
 				foreach (string f in new string[] { "SpusConfig.xml", "SpusCscInfo.xml" })
 					File.Copy(AppBase + "/" + f, AppBase + f, true);
+			// 安装版本的列表在 Application.StartupPath 中找，测试中那是 testhost 的目录
+			File.Copy(AppBase + "/MultiVerSetup.config.xml", System.Windows.Forms.Application.StartupPath + "/MultiVerSetup.config.xml", true);
 		}
 
 		public static void Write(string server, string databases, string setupPath, string version)

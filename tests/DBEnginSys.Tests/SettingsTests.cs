@@ -96,6 +96,8 @@ namespace DBEnginSys.Tests
 				Assert.Equal("y", ((XmlElement)auth.ParentNode).GetAttribute("updatedatabase"));
 				Assert.Equal(s.Address + "|UFDATA_001_2020|UFDATA_002_2020|0|SA|pw", auth.GetAttribute("dbserver") + "|" + auth.GetAttribute("database")
 					+ "|" + auth.GetAttribute("authmethod") + "|" + auth.GetAttribute("username") + "|" + auth.GetAttribute("userpwd"));
+				doc.Load(Settings.Folder + "SpusCscInfo.xml");
+				Assert.Equal("12.50", ((XmlElement)doc.SelectSingleNode("//setupinfo")).GetAttribute("minorversion"));
 
 				// 再次打开：已保存的账套预先勾选，已不存在的账套给出提示
 				File.Delete(Path.Combine(s.DataDir, "UFData_002_2020.db"));
@@ -105,6 +107,18 @@ namespace DBEnginSys.Tests
 				lst = Field<CheckedListBox>(form, "lstDB");
 				Assert.Equal(new object[] { "UFDATA_001_2020" }, new ArrayList(lst.CheckedItems).ToArray());
 				Assert.Contains("UFDATA_002_2020", (string)boxes.Texts[0]);
+				form.Dispose();
+
+				// 设置文件缺了节点：“确定”报错，对话框不以 OK 关闭
+				File.WriteAllText(Settings.Folder + "SpusConfig.xml", "<configuration><csc><updatesetting updatedatabase=\"y\" /></csc></configuration>");
+				form = new ConfigForm();
+				form.Show();
+				Field<TextBox>(form, "txtServer").Text = s.Address;
+				Field<TextBox>(form, "txtUserPwd").Text = "pw";
+				boxes.Texts.Clear();
+				Field<Button>(form, "btnOK").PerformClick();
+				Assert.Single(boxes.Texts);
+				Assert.NotEqual(DialogResult.OK, form.DialogResult);
 				form.Dispose();
 			}
 		}

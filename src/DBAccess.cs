@@ -1191,7 +1191,7 @@ namespace DBEnginSys
 			}
 			else
 			{
-				connStr = "data source=" + config.ServerName + ";Current Language=Simplified Chinese;user id=" + config.UserName + ";password=\"" + config.Password + "\";initial catalog=" + dbName;
+				connStr = "data source=" + config.ServerName + ";Current Language=Simplified Chinese;user id=" + config.UserName + ";password=\"" + config.Password.Replace("\"", "\"\"") + "\";initial catalog=" + dbName;
 			}
 			return connStr;
 		}

@@ -206,7 +206,7 @@ namespace DBEnginSys
 				tmpConnectDef = @"Persist Security Info=False;"
 								+ @"Current Language=Simplified Chinese;"
 								+@"User ID=" + userName + ";"
-								+ @"pwd=" + password + ";"
+								+ "pwd=\"" + password.Replace("\"", "\"\"") + "\";"
 								+ @"Data Source=" + serverName + ";"
 								+ @"Initial Catalog=";
 			}

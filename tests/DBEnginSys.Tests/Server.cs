@@ -10,23 +10,24 @@ using SqlServer;
 namespace DBEnginSys.Tests
 {
 	/// <summary>
-	/// 测试自己启动的 SQL Server 替身，数据目录是新的临时目录，登录 sa/pw
+	/// 测试自己启动的 SQL Server 替身，数据目录是新的临时目录，登录 sa 和含分号、引号的口令
 	/// </summary>
 	public class Server
 	{
+		public const string Password = "p;\"w";
 		public string DataDir = Path.Combine(Path.GetTempPath(), "sqldata-" + Guid.NewGuid().ToString("N"));
 		public string Address;
 
 		public Server()
 		{
-			TdsServer tds = new TdsServer(0, DataDir, "sa", "pw");
+			TdsServer tds = new TdsServer(0, DataDir, "sa", Password);
 			tds.Start();
 			Address = "127.0.0.1," + tds.Port;
 		}
 
 		public string ConnStr(string db)
 		{
-			return "Data Source=" + Address + ";User ID=sa;Password=pw;Initial Catalog=" + db;
+			return "Data Source=" + Address + ";User ID=sa;Password=\"p;\"\"w\";Initial Catalog=" + db;
 		}
 
 		public object Sql(string db, string sql)

@@ -49,7 +49,7 @@ namespace DBEnginSys.Tests
 			auth.SetAttribute("database", databases);
 			auth.SetAttribute("authmethod", "0");
 			auth.SetAttribute("username", "sa");
-			auth.SetAttribute("userpwd", "pw");
+			auth.SetAttribute("userpwd", Server.Password);
 			doc.Save(Folder + "SpusConfig.xml");
 			doc.Load(Folder + "SpusCscInfo.xml");
 			XmlElement setup = (XmlElement)doc.SelectSingleNode("/userinfotoken/selsaro[@name='u8']/setupinfo");

@@ -19,7 +19,7 @@ namespace DBEnginSys.Tests
 		{
 			Server s = new Server();
 			Assert.True(DBAccess.testConnString(s.ConnStr("master")));
-			ApplicationException e = Assert.Throws<ApplicationException>(delegate { DBAccess.testConnString(s.ConnStr("master").Replace("=pw", "=bad")); });
+			ApplicationException e = Assert.Throws<ApplicationException>(delegate { DBAccess.testConnString(s.ConnStr("master").Replace("p;\"\"w", "bad")); });
 			Assert.StartsWith("连接不成功", e.Message);
 		}
 
@@ -78,7 +78,7 @@ namespace DBEnginSys.Tests
 				Field<TextBox>(form, "txtUserPwd").Text = "bad";
 				Field<Button>(form, "btnTest").PerformClick();
 				Assert.StartsWith("连接不成功", (string)boxes.Texts[1]);
-				Field<TextBox>(form, "txtUserPwd").Text = "pw";
+				Field<TextBox>(form, "txtUserPwd").Text = Server.Password;
 				Field<Button>(form, "btnTest").PerformClick();
 				Assert.Equal("测试连接成功！", boxes.Texts[2]);
 
@@ -94,7 +94,7 @@ namespace DBEnginSys.Tests
 				doc.Load(Settings.Folder + "SpusConfig.xml");
 				XmlElement auth = (XmlElement)doc.SelectSingleNode("/configuration/csc/updatesetting/dbauthinfo");
 				Assert.Equal("y", ((XmlElement)auth.ParentNode).GetAttribute("updatedatabase"));
-				Assert.Equal(s.Address + "|UFDATA_001_2020|UFDATA_002_2020|0|SA|pw", auth.GetAttribute("dbserver") + "|" + auth.GetAttribute("database")
+				Assert.Equal(s.Address + "|UFDATA_001_2020|UFDATA_002_2020|0|SA|" + Server.Password, auth.GetAttribute("dbserver") + "|" + auth.GetAttribute("database")
 					+ "|" + auth.GetAttribute("authmethod") + "|" + auth.GetAttribute("username") + "|" + auth.GetAttribute("userpwd"));
 				doc.Load(Settings.Folder + "SpusCscInfo.xml");
 				Assert.Equal("12.50", ((XmlElement)doc.SelectSingleNode("//setupinfo")).GetAttribute("minorversion"));
@@ -114,7 +114,7 @@ namespace DBEnginSys.Tests
 				form = new ConfigForm();
 				form.Show();
 				Field<TextBox>(form, "txtServer").Text = s.Address;
-				Field<TextBox>(form, "txtUserPwd").Text = "pw";
+				Field<TextBox>(form, "txtUserPwd").Text = Server.Password;
 				boxes.Texts.Clear();
 				Field<Button>(form, "btnOK").PerformClick();
 				Assert.Single(boxes.Texts);

@@ -139,7 +139,7 @@ namespace DBEnginSys.Tests
 				Assert.Equal(new object[] { "ConfigForm" }, boxes.Texts.ToArray());
 
 				Settings.Write(erp.Server.Address, "UFDATA_001_2020", erp.SetupPath, "12.50");
-				File.WriteAllText(Settings.Folder + "SpusConfig.xml", File.ReadAllText(Settings.Folder + "SpusConfig.xml").Replace("\"pw\"", "\"bad\""));
+				File.WriteAllText(Settings.Folder + "SpusConfig.xml", File.ReadAllText(Settings.Folder + "SpusConfig.xml").Replace("p;&quot;w", "bad"));
 				Assert.Equal(0, Main("-n:AA-BB-1-090101-q1", "x"));
 				Assert.Contains("需要重新配置升级信息", (string)boxes.Texts[1]);
 				Assert.Equal("ConfigForm", boxes.Texts[2]);

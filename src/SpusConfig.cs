@@ -307,7 +307,6 @@ namespace DBEnginSys
 			string commFilesPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles);
 			string configFile=commFilesPath + @"\UFIDASPUS\csc\SpusConfig.xml";
 			string cscFile=commFilesPath + @"\UFIDASPUS\csc\SpusCscInfo.xml";
-			SetFolderACL(commFilesPath + @"\UFIDASPUS\csc\");
 
 			try
 			{

@@ -661,13 +661,13 @@ namespace DBEnginSys
 			System.Xml.XmlNodeList setupNodeList = xmlDOC.SelectSingleNode("configuration/configSections/InstallInformation").ChildNodes;
 			foreach (System.Xml.XmlNode xn in setupNodeList)
 			{
-				if (IsRegeditExit(xn.Attributes["UninstallGUID"].Value.ToString()))
+				if (IsRegeditExit(xn.Attributes["UninstallGUID"].Value))
 				{
 					string pos = "";
 					string key = "";
-					_u8Version = xn.Attributes["DisplayVersion"].Value.ToString();
-					pos = xn.Attributes["RegistrySetupPathKeyPos"].Value.ToString();
-					key = xn.Attributes["RegistrySetupPathKey"].Value.ToString().Trim();
+					_u8Version = xn.Attributes["DisplayVersion"].Value;
+					pos = xn.Attributes["RegistrySetupPathKeyPos"].Value;
+					key = xn.Attributes["RegistrySetupPathKey"].Value.Trim();
 					
 					Microsoft.Win32.RegistryKey regkey = Microsoft.Win32.Registry.LocalMachine;
 					Microsoft.Win32.RegistryKey sql = regkey.OpenSubKey(pos);

@@ -459,7 +459,6 @@ namespace DBEnginSys
 			// Single quotes are doubled because the number is embedded in an N'' literal.
 			string patchNumber = GetPatchNumber(configFile).Replace("'", "''");
 			StringBuilder strSql = new StringBuilder();
-			strSql = new StringBuilder();
 			// A known patch only has its last date refreshed. A new one gets both dates set to
 			// now.
 			strSql.Append(" if exists(select 1 from UA_PatchList where patchNumber=N'" + patchNumber + "')\t\t\t\t\t     \n");

@@ -411,7 +411,7 @@ namespace DBEnginSys
 			char[] sep = {'-'};
 			// Expected form: config-<number>-<date>-<question id>.xml. Any parse failure returns
 			// false instead of throwing.
-			sFromFileName=fileName.ToLower().Split((char[])sep);
+			sFromFileName=fileName.ToLower().Split(sep);
 
 			try
 			{
@@ -452,7 +452,7 @@ namespace DBEnginSys
 			string [] sFromFileName=null;
 			char[] sep = {'-'};
 			string getStr="";
-			sFromFileName=fileName.Split((char[])sep);
+			sFromFileName=fileName.Split(sep);
 
 			if(fPart==(int)FilePart.Number)
 				return sFromFileName[1];

@@ -129,7 +129,7 @@ namespace DBEnginSys
 					// Arguments take the form name:value and unknown names are ignored.
 					// "-n:AA-BB-q1" keeps "q1". When "-n" and "-all" both appear, the later one
 					// wins.
-					s=args[i].Split((char[])sep);
+					s=args[i].Split(sep);
 					switch(s[0].Trim().ToLower())
 					{
 						case "-o":
@@ -142,7 +142,7 @@ namespace DBEnginSys
 							if(s.Length>1)
 							{
 								stmp=s[1].Trim().ToLower();
-								s1=stmp.Split((char[])sep1);
+								s1=stmp.Split(sep1);
 								_questionID =stmp.Replace(s1[0]+"-"+s1[1]+"-","");
 							}
 							break;

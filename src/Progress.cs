@@ -60,7 +60,7 @@ namespace DBEnginSys
 			
 			_index=index;
 			// Percentage of scripts done: index 3 of a count of 12 gives 25.
-			progressBar.Value=(int)Convert.ToInt16(100.0/_count*index);
+			progressBar.Value=Convert.ToInt16(100.0/_count*index);
 			lblMsg.Text =_msgTitle+" "+fileName;
 			this.Refresh();
 			Application.DoEvents();	

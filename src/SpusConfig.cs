@@ -324,7 +324,7 @@ namespace DBEnginSys
 					}
 					catch(Exception exp)
 					{
-						Trace.WriteLine(exp.Message.ToString());
+						Trace.WriteLine(exp.Message);
 					}
 				}
 
@@ -353,7 +353,7 @@ namespace DBEnginSys
 			}
 			catch(Exception exp)
 			{
-				Trace.WriteLine(exp.Message.ToString());
+				Trace.WriteLine(exp.Message);
 				throw;
 			}
 		}

@@ -11,7 +11,7 @@ namespace DBEnginSys
 	public class MainForm : System.Windows.Forms.Form
 	{
 		#region 窗体控件
-        private System.Windows.Forms.TextBox textBox1;
+        private System.Windows.Forms.TextBox txtLog;
 
 		/// <summary>
 		/// 必需的设计器变量。
@@ -82,24 +82,24 @@ namespace DBEnginSys
 		private void InitializeComponent()
 		{
             System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(MainForm));
-            this.textBox1 = new System.Windows.Forms.TextBox();
+            this.txtLog = new System.Windows.Forms.TextBox();
             this.SuspendLayout();
             // 
-            // textBox1
+            // txtLog
             // 
-            this.textBox1.Location = new System.Drawing.Point(8, 16);
-            this.textBox1.Multiline = true;
-            this.textBox1.Name = "textBox1";
-            this.textBox1.ScrollBars = System.Windows.Forms.ScrollBars.Both;
-            this.textBox1.Size = new System.Drawing.Size(392, 344);
-            this.textBox1.TabIndex = 0;
-            this.textBox1.Text = "";
+            this.txtLog.Location = new System.Drawing.Point(8, 16);
+            this.txtLog.Multiline = true;
+            this.txtLog.Name = "txtLog";
+            this.txtLog.ScrollBars = System.Windows.Forms.ScrollBars.Both;
+            this.txtLog.Size = new System.Drawing.Size(392, 344);
+            this.txtLog.TabIndex = 0;
+            this.txtLog.Text = "";
             // 
             // MainForm
             // 
             this.AutoScaleBaseSize = new System.Drawing.Size(6, 14);
             this.ClientSize = new System.Drawing.Size(408, 381);
-            this.Controls.Add(this.textBox1);
+            this.Controls.Add(this.txtLog);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "MainForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
@@ -240,10 +240,10 @@ namespace DBEnginSys
 			// during the long synchronous run.
 			if(!bHide)
 			{
-				textBox1.Text +=txt;
-				textBox1.SelectionStart=textBox1.Text.Length;
-				textBox1.ScrollToCaret();
-				textBox1.Focus();
+				txtLog.Text +=txt;
+				txtLog.SelectionStart=txtLog.Text.Length;
+				txtLog.ScrollToCaret();
+				txtLog.Focus();
 				Application.DoEvents();	
 			}
 		}
@@ -253,10 +253,10 @@ namespace DBEnginSys
 			try
 			{
 				// Keeps a 20-pixel margin on each side inside the resized form.
-				textBox1.Left=20;
-				textBox1.Top=20;
-				textBox1.Width=this.Width-40;
-				textBox1.Height=this.Height-80;
+				txtLog.Left=20;
+				txtLog.Top=20;
+				txtLog.Width=this.Width-40;
+				txtLog.Height=this.Height-80;
 			}
 			catch
 			{

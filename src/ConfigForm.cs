@@ -92,8 +92,8 @@ namespace DBEnginSys
 			try
 			{
 				Microsoft.Win32.RegistryKey regkey = Microsoft.Win32.Registry.LocalMachine;
-				Microsoft.Win32.RegistryKey sql = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\Installed\Cluster");
-				if (sql != null)
+				Microsoft.Win32.RegistryKey subKey = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\Installed\Cluster");
+				if (subKey != null)
 					return true;
 				else
 					return false;
@@ -670,11 +670,11 @@ namespace DBEnginSys
 					key = xn.Attributes["RegistrySetupPathKey"].Value.Trim();
 					
 					Microsoft.Win32.RegistryKey regkey = Microsoft.Win32.Registry.LocalMachine;
-					Microsoft.Win32.RegistryKey sql = regkey.OpenSubKey(pos);
-					if (sql == null) 
+					Microsoft.Win32.RegistryKey subKey = regkey.OpenSubKey(pos);
+					if (subKey == null) 
 						throw new Exception("注册表中找不到版本" + _u8Version + "安装路径");
-					_u8Path = sql.GetValue(key).ToString();
-					sql.Close();
+					_u8Path = subKey.GetValue(key).ToString();
+					subKey.Close();
 					if (_u8Path.Trim() == "") throw new Exception("注册表中" + _u8Version + "安装路径为空");
 					//找到对应的安装路径的，所以退出循环
 					break;
@@ -684,15 +684,15 @@ namespace DBEnginSys
 			if (_u8Path == "")
 			{
 				Microsoft.Win32.RegistryKey regkey = Microsoft.Win32.Registry.LocalMachine;
-				Microsoft.Win32.RegistryKey sql = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\CurrentInstPath");
-				if (sql == null) 
+				Microsoft.Win32.RegistryKey subKey = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Install\CurrentInstPath");
+				if (subKey == null) 
 					throw new Exception("注册表中找不到安装路径");
-				_u8Path = sql.GetValue("").ToString();
-				sql.Close();
+				_u8Path = subKey.GetValue("").ToString();
+				subKey.Close();
 				if (_u8Path.Trim() == "") throw new Exception("注册表中安装路径为空");
-				sql = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Version");
-				if (sql == null) _u8Version = "8.700";
-				else _u8Version = sql.GetValue("").ToString();
+				subKey = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Version");
+				if (subKey == null) _u8Version = "8.700";
+				else _u8Version = subKey.GetValue("").ToString();
 			}
 
 		}

@@ -104,9 +104,9 @@ namespace DBEnginSys
 			try
 			{
 				//服务器连接字符串(用于实现过程执行)
-				string strConmaster = "";
+				string conStr = "";
 				//数据库连接串(用于实现语句执行)
-				string strMdbName = "";
+				string adoConStr = "";
 				ClearTempData();
 				if (showProgress)
 				{
@@ -120,9 +120,9 @@ namespace DBEnginSys
 						Common.WriteServieLog("开始升级数据库 " + dataName.DBName);
 					// The prefix is expected to end so that appending the name supplies the
 					// catalog value. GetDBName later reads that value back.
-					strConmaster = sqlClientConnectionStr + dataName.DBName;
-					strMdbName = adoConnectionStr + dataName.DBName;
-					ExecuteOneDBSql(dataName.SqlFiles, strConmaster, strMdbName);
+					conStr = sqlClientConnectionStr + dataName.DBName;
+					adoConStr = adoConnectionStr + dataName.DBName;
+					ExecuteOneDBSql(dataName.SqlFiles, conStr, adoConStr);
 					// Patch records are written only after the database finished without an
 					// exception, and for every database in the list, even one with no scripts.
 					SavePatchFlagToDB(dataName);
@@ -253,13 +253,13 @@ namespace DBEnginSys
                     // The component gets its own ADODB connection, with timeouts of 999, and
                     // receives it through UpUfdate. Its work is not part of the SqlClient
                     // transactions.
-                    object u8Comp = Microsoft.VisualBasic.Interaction.CreateObject("ADODB.Connection", "");
-                    Microsoft.VisualBasic.Interaction.CallByName(u8Comp, "ConnectionTimeout", Microsoft.VisualBasic.CallType.Let, new object[] { 999 });
-                    Microsoft.VisualBasic.Interaction.CallByName(u8Comp, "CommandTimeout", Microsoft.VisualBasic.CallType.Let, new object[] { 999 });
-                    Microsoft.VisualBasic.Interaction.CallByName(u8Comp, "Open", Microsoft.VisualBasic.CallType.Method, new object[] { strAdoCnn, null, null, 0 });
-                    object u8Comp1 = Microsoft.VisualBasic.Interaction.CreateObject(comName, "");
-                    Microsoft.VisualBasic.Interaction.CallByName(u8Comp1, "UpUfdate", Microsoft.VisualBasic.CallType.Method, new object[] { u8Comp });
-                    Microsoft.VisualBasic.Interaction.CallByName(u8Comp, "Close", Microsoft.VisualBasic.CallType.Method, new object[] { });
+                    object adoConn = Microsoft.VisualBasic.Interaction.CreateObject("ADODB.Connection", "");
+                    Microsoft.VisualBasic.Interaction.CallByName(adoConn, "ConnectionTimeout", Microsoft.VisualBasic.CallType.Let, new object[] { 999 });
+                    Microsoft.VisualBasic.Interaction.CallByName(adoConn, "CommandTimeout", Microsoft.VisualBasic.CallType.Let, new object[] { 999 });
+                    Microsoft.VisualBasic.Interaction.CallByName(adoConn, "Open", Microsoft.VisualBasic.CallType.Method, new object[] { strAdoCnn, null, null, 0 });
+                    object u8Comp = Microsoft.VisualBasic.Interaction.CreateObject(comName, "");
+                    Microsoft.VisualBasic.Interaction.CallByName(u8Comp, "UpUfdate", Microsoft.VisualBasic.CallType.Method, new object[] { adoConn });
+                    Microsoft.VisualBasic.Interaction.CallByName(adoConn, "Close", Microsoft.VisualBasic.CallType.Method, new object[] { });
 					//执行完成
 					Common.WriteServieLog(comName + " 执行成功");
 					//向界面输出执行了的脚本
@@ -505,12 +505,12 @@ namespace DBEnginSys
 		/// <returns>补丁编号</returns>
 		private string GetPatchNumber(string configFile)
 		{
-			string pathNumber = configFile.ToLower();
+			string patchNumber = configFile.ToLower();
 			// Example: "Config-0001-121220-HOTFIX.Xml" gives "0001-121220-hotfix". The prefix is
 			// removed only at the start, but every ".xml" in the name is removed.
-			if (pathNumber.StartsWith("config-")) pathNumber = pathNumber.Remove(0, "config-".Length);
-			pathNumber = pathNumber.Replace(".xml", "");
-			return pathNumber;
+			if (patchNumber.StartsWith("config-")) patchNumber = patchNumber.Remove(0, "config-".Length);
+			patchNumber = patchNumber.Replace(".xml", "");
+			return patchNumber;
 		}
 		#endregion
 
@@ -732,7 +732,7 @@ namespace DBEnginSys
 		}
 		#endregion
 
-		#region GetDBLanguages、GetDBPlugins、MatchDBVersion
+		#region GetDBLanguages、GetDBPlugins、MatchVersion
 		/// <summary>
 		///  得到账套使用语言信息
 		/// </summary>
@@ -802,7 +802,7 @@ namespace DBEnginSys
 			SqlDataAdapter da = new SqlDataAdapter();
 			// This takes characters 7 to 9 of the name. For example, "UFMeta_999" gives "999", the
 			// account id. It assumes a name of at least ten characters.
-			string jobName = dbName.Substring(7, 3);
+			string accId = dbName.Substring(7, 3);
 			string sql = "";
 			try
 			{
@@ -820,7 +820,7 @@ namespace DBEnginSys
 					sql = "SELECT name FROM master..sysdatabases WHERE name IN ";
 					// Year databases are derived from UA_Period, for example account 999 with year
 					// 2004 gives UFData_999_2004. Only those that exist on the server are kept.
-					sql += "(SELECT DISTINCT 'UFData_'+cAcc_Id+'_'+CAST(iYear AS nvarchar(10)) FROM UFSystem..UA_Period WHERE cAcc_Id='" + jobName.Replace("'", "''") + "')";
+					sql += "(SELECT DISTINCT 'UFData_'+cAcc_Id+'_'+CAST(iYear AS nvarchar(10)) FROM UFSystem..UA_Period WHERE cAcc_Id='" + accId.Replace("'", "''") + "')";
 					cmd = new SqlCommand(sql, cn);
 					cmd.CommandType = CommandType.Text;
 					da.SelectCommand = cmd;

@@ -33,8 +33,8 @@ namespace DBEnginSys
             }
 
 			GetParam(args);
-			MainClass demo = new MainClass();
-			return demo._successFlag;
+			MainClass mainClass = new MainClass();
+			return mainClass._successFlag;
 		}
         /// <summary>
         /// 判断该环境是否是一次性结算

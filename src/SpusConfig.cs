@@ -175,21 +175,21 @@ namespace DBEnginSys
 				bAutoUpgrade = true;
 
 			//获取csc/updatesetting/dbauthinfo节点
-			XmlNode xmlNode2 = xmlDoc.SelectSingleNode(@"/configuration/csc/updatesetting/dbauthinfo");
+			XmlNode authNode = xmlDoc.SelectSingleNode(@"/configuration/csc/updatesetting/dbauthinfo");
 				
 			//缺省数据库实例
 			string databaseName = "";
 
 			//服务器实例名
-			serverName=xmlNode2.Attributes["dbserver"].Value;
+			serverName=authNode.Attributes["dbserver"].Value;
 			//数据库名
-			databaseName = xmlNode2.Attributes["database"].Value;
+			databaseName = authNode.Attributes["database"].Value;
 			//连接验证方式
-			bWindowsAuth=("1"==xmlNode2.Attributes["authmethod"].Value ?true:false);
+			bWindowsAuth=("1"==authNode.Attributes["authmethod"].Value ?true:false);
 			//用户名
-			userName = xmlNode2.Attributes["username"].Value;
+			userName = authNode.Attributes["username"].Value;
 			//密码
-			password=xmlNode2.Attributes["userpwd"].Value;
+			password=authNode.Attributes["userpwd"].Value;
 
 			string tmpConnectDef =string.Empty;
 			//生成数据库字符串

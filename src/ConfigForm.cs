@@ -692,7 +692,11 @@ namespace DBEnginSys
 				if (_u8Path.Trim() == "") throw new Exception("注册表中安装路径为空");
 				subKey = regkey.OpenSubKey(@"SOFTWARE\Selsaro\WF\V8.700\Version");
 				if (subKey == null) _u8Version = "8.700";
-				else _u8Version = subKey.GetValue("").ToString();
+				else
+				{
+					_u8Version = subKey.GetValue("").ToString();
+					subKey.Close();
+				}
 			}
 
 		}
